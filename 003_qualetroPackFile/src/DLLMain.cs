@@ -25,7 +25,7 @@ namespace qualetro_PackFile
 
     private AesManaged encrypt_algorithm;
     private string encrypt_key;
-    private string pack_file_name;
+    private string pack_file_name = "";
     private List<PackFile.FileEntry> files;
 
     public string ファイル名
@@ -385,8 +385,8 @@ namespace qualetro_PackFile
         dest_filename += src_filename;
       }
       // The path is resolved before checking, so ".." parts in the entry name count toward the
-      // result.
-      dest_filename = Path.GetFullPath(dest_filename);
+      // result. Backslashes become this system's separator, as they are on Windows.
+      dest_filename = Path.GetFullPath(dest_filename.Replace('\\', Path.DirectorySeparatorChar));
       if (base_dir != null && !IsInsideFolder(base_dir, dest_filename))
         throw new ProduireException("「" + src_filename + "」は保存先フォルダの外を指しています。");
       var dir = Path.GetDirectoryName(dest_filename);
@@ -398,9 +398,9 @@ namespace qualetro_PackFile
 
     private static bool IsInsideFolder(string folder, string full_path)
     {
-      var root = Path.GetFullPath(folder);
+      var root = Path.GetFullPath(folder.Replace('\\', Path.DirectorySeparatorChar));
       // The trailing separator stops a folder like "C:\data" from also accepting "C:\database\x".
-      if (!root.EndsWith(@"\")) root += @"\";
+      if (!root.EndsWith(Path.DirectorySeparatorChar.ToString())) root += Path.DirectorySeparatorChar;
       return full_path.StartsWith(root, StringComparison.OrdinalIgnoreCase);
     }
 
