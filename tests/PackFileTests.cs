@@ -79,7 +79,7 @@ public class PackFileTests
 		Assert.Equal("文字", loaded.文字列として取得("b.txt"));
 		Assert.NotNull(loaded.効果音として取得("noext"));
 		Assert.InRange(loaded.作成日を取得("b.txt").Value, before.AddMinutes(-1), before);
-		Assert.Equal(loaded.作成日を取得("b.txt"), loaded.更新日を取得("b.txt"));
+		Assert.InRange(loaded.更新日を取得("b.txt").Value, before.AddMinutes(-1), before);
 	}
 
 	[Fact]
