@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using Produire;
@@ -143,6 +144,13 @@ public class PackFileTests
 	{
 		var pack = Loaded(Packed("正しい鍵", "a.txt"), "違う鍵");
 		Assert.StartsWith("復号化に失敗しました", Assert.Throws<ProduireException>(() => pack.バイナリ配列として取得("a.txt")).Message);
+	}
+
+	[Fact]
+	public void ほかのアセンブリの解決には答えない()
+	{
+		new パックファイル();
+		Assert.Throws<FileNotFoundException>(() => Assembly.Load("NoSuchAssembly"));
 	}
 
 	[Fact]

@@ -20,6 +20,7 @@ namespace qualetro_PackFile
     public パックファイル()
     {
       //zlib.ZlibCodecが見つからないというエラー対策
+      AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(MyResolveEventHandler);
       AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(MyResolveEventHandler);
     }
 
@@ -306,10 +307,9 @@ namespace qualetro_PackFile
       [で][省略(null)] Encoding FileEncode = null)
     {
       var bytes = バイナリ配列として取得(filename);
-      using (var ms = new MemoryStream(bytes))
-      {
-        return System.Drawing.Image.FromStream(ms);
-      }
+      // The stream stays open for the image's lifetime, as GDI+ may read from it later.
+      var ms = new MemoryStream(bytes);
+      return System.Drawing.Image.FromStream(ms);
     }
 
     [自分から] //補語がないため
@@ -453,8 +453,9 @@ namespace qualetro_PackFile
     //zlib.ZlibCodecが見つからないというエラー対策
     private static System.Reflection.Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)
     {
-      // Every failed assembly resolution in the AppDomain is answered with this assembly.
-      return typeof(パックファイル).Assembly;
+      // Only a request for this assembly's own name, as a saved pack names it, is answered here.
+      var self = typeof(パックファイル).Assembly;
+      return new AssemblyName(args.Name).Name == self.GetName().Name ? self : null;
     }
 
     protected SymmetricAlgorithm GetAlgorithm()

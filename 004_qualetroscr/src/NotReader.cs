@@ -389,7 +389,7 @@ namespace qualetro_scr
 		public void しゃべる([と]String メッセージ, [で][省略(0)]Int32 終了待ちフラグ){
 			// Number 9 and an uninitialised 0 fall through every branch, so nothing is spoken.
 			if (ScreenReaderNumber == 2){
-				Clipboard.SetText(メッセージ);
+				if (!String.IsNullOrEmpty(メッセージ)) Clipboard.SetText(メッセージ);
 			} else if (ScreenReaderNumber == 3){
 				this.PCTalker.しゃべる(メッセージ, 終了待ちフラグ);
 			} else if (ScreenReaderNumber == 4){
